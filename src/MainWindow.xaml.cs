@@ -118,11 +118,19 @@ namespace Win10UpdateServiceMonitor
                 Content = "Stop",
                 Tag = item
             };
-            // Stops the service without checking its state, then disables the button. The poll
-            // enables it again if the service is later seen running.
+            // Stops the service without checking its state, then disables the button. A stop that
+            // fails (no such service, no rights, already stopped) is ignored; the poll enables the
+            // button again if the service is later seen running.
             button.Click += (o, e) =>
             {
-                DoExecute2(item);
+                try
+                {
+                    DoExecute2(item);
+                }
+                catch (Exception ex) when (ex is InvalidOperationException || ex is Win32Exception || ex is ArgumentException)
+                {
+                    // ignored
+                }
                 button.IsEnabled = false;
             };
             GridServices.AddChild(button, _rowIndex, 4);
@@ -218,7 +226,16 @@ namespace Win10UpdateServiceMonitor
                     var keys = _dictionary.Keys;
                     foreach (var item in keys)
                     {
-                        DoExecute(item);
+                        // A service that is not installed, has an invalid name or can't be read
+                        // or stopped without rights is skipped, so the others are still polled.
+                        try
+                        {
+                            DoExecute(item);
+                        }
+                        catch (Exception ex) when (ex is InvalidOperationException || ex is Win32Exception || ex is ArgumentException)
+                        {
+                            // ignored
+                        }
                     }
                     Thread.Sleep(500);
                 }
