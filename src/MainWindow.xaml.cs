@@ -125,7 +125,7 @@ namespace Win10UpdateServiceMonitor
             {
                 try
                 {
-                    DoExecute2(item);
+                    StopService(item);
                 }
                 catch (Exception ex) when (ex is InvalidOperationException || ex is Win32Exception || ex is ArgumentException)
                 {
@@ -169,7 +169,7 @@ namespace Win10UpdateServiceMonitor
             return CheckBoxAutoStop.SafeCall(() => CheckBoxAutoStop.IsChecked.GetValueOrDefault());
         }
 
-        private void DoExecute2(ServiceItem item)
+        private void StopService(ServiceItem item)
         {
             using (var service = new ServiceController(item.ServiceName))
             {
@@ -177,7 +177,7 @@ namespace Win10UpdateServiceMonitor
             }
         }
 
-        private void DoExecute(ServiceItem item)
+        private void CheckService(ServiceItem item)
         {
             using (var service = new ServiceController(item.ServiceName))
             {
@@ -230,7 +230,7 @@ namespace Win10UpdateServiceMonitor
                         // or stopped without rights is skipped, so the others are still polled.
                         try
                         {
-                            DoExecute(item);
+                            CheckService(item);
                         }
                         catch (Exception ex) when (ex is InvalidOperationException || ex is Win32Exception || ex is ArgumentException)
                         {
