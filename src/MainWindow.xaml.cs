@@ -28,7 +28,7 @@ namespace Win10UpdateServiceMonitor
         /// Maps each listed service to its Stop button. Keys are object references, so AddService
         /// rejects a second item with the same ServiceName.
         /// </summary>
-        private Dictionary<ServiceItem, Button> _dictionary;
+        private Dictionary<ServiceItem, Button> _buttons;
 
         /// <summary>
         /// Next free grid row; each service takes exactly one row.
@@ -61,7 +61,7 @@ namespace Win10UpdateServiceMonitor
         private void InitDefault()
         {
             _defaults = new List<string>();
-            _dictionary = new Dictionary<ServiceItem, Button>();
+            _buttons = new Dictionary<ServiceItem, Button>();
             var item = new ServiceItem
             {
                 Description =
@@ -92,10 +92,10 @@ namespace Win10UpdateServiceMonitor
 
         private void AddService(ServiceItem item)
         {
-            var keys = _dictionary.Keys;
+            var keys = _buttons.Keys;
             // The first item with a given ServiceName wins; later duplicates are silently ignored.
             if (keys.Any(s => s.ServiceName == item.ServiceName)) return;
-            _dictionary[item] = AddServiceToGrid(item);
+            _buttons[item] = AddServiceToGrid(item);
         }
 
         private Button AddServiceToGrid(ServiceItem item)
@@ -193,7 +193,7 @@ namespace Win10UpdateServiceMonitor
                     }
                     else
                     {
-                        var button = _dictionary[item];
+                        var button = _buttons[item];
                         button.SafeCall(() =>
                         {
                             button.IsEnabled = true;
@@ -202,7 +202,7 @@ namespace Win10UpdateServiceMonitor
                 }
                 else if (service.Status.Equals(ServiceControllerStatus.Stopped))
                 {
-                    var button = _dictionary[item];
+                    var button = _buttons[item];
                     button.SafeCall(() =>
                     {
                         button.IsEnabled = false;
@@ -223,7 +223,7 @@ namespace Win10UpdateServiceMonitor
                 {
                     // The dictionary is filled in the constructor before this task starts and is
                     // not changed afterwards.
-                    var keys = _dictionary.Keys;
+                    var keys = _buttons.Keys;
                     foreach (var item in keys)
                     {
                         // A service that is not installed, has an invalid name or can't be read
