@@ -54,8 +54,7 @@ namespace Win10UpdateServiceMonitor
                     var newRowCount = row.Value + 1 - rowDefinitionCount;
                     for (var i = 0; i < newRowCount; i++)
                     {
-                        var cd = new RowDefinition {Height = new GridLength(1, GridUnitType.Star)};
-                        grid.RowDefinitions.Add(cd);
+                        grid.RowDefinitions.Add(new RowDefinition {Height = new GridLength(1, GridUnitType.Star)});
                     }
                 }
                 child.SetValue(Grid.RowProperty, row.Value);
@@ -69,11 +68,10 @@ namespace Win10UpdateServiceMonitor
                     var newColCount = col.Value + 1 - columnDefinitionCount;
                     for (var i = 0; i < newColCount; i++)
                     {
-                        var rd = new ColumnDefinition
+                        grid.ColumnDefinitions.Add(new ColumnDefinition
                         {
                             Width = new GridLength(1, GridUnitType.Star)
-                        };
-                        grid.ColumnDefinitions.Add(rd);
+                        });
                     }
                 }
                 child.SetValue(Grid.ColumnProperty, col.Value);
