@@ -92,9 +92,8 @@ namespace Win10UpdateServiceMonitor
 
         private void AddService(ServiceItem item)
         {
-            var keys = _buttons.Keys;
             // The first item with a given ServiceName wins; later duplicates are silently ignored.
-            if (keys.Any(s => s.ServiceName == item.ServiceName)) return;
+            if (_buttons.Keys.Any(s => s.ServiceName == item.ServiceName)) return;
             _buttons[item] = AddServiceToGrid(item);
         }
 
@@ -223,8 +222,7 @@ namespace Win10UpdateServiceMonitor
                 {
                     // The dictionary is filled in the constructor before this task starts and is
                     // not changed afterwards.
-                    var keys = _buttons.Keys;
-                    foreach (var item in keys)
+                    foreach (var item in _buttons.Keys)
                     {
                         // A service that is not installed, has an invalid name or can't be read
                         // or stopped without rights is skipped, so the others are still polled.
